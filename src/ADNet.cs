@@ -14,14 +14,9 @@ namespace CADNet
 		private static long ClassInstanceCount = 0;
 		private System.ComponentModel.Container components = null;
 
-		/// <summary>
-		/// This overload leaves InstanceID at 0 and does not add to ClassInstanceCount. The
-		/// finalizer still subtracts for instances made this way.
-		/// </summary>
-		public ADNet(System.ComponentModel.IContainer container)
+		public ADNet(System.ComponentModel.IContainer container) : this()
 		{
 			container.Add(this);
-			InitializeComponent();
 		}
 
 		public ADNet() : base()
