@@ -1,0 +1,423 @@
+/*
+ * Stand-in for adfactry.dll, the native packaging library that CADNet.ADNet calls through
+ * P/Invoke. The real library can't be had here; this one does the work in plain C so that the
+ * component runs on Linux. gcc builds it as a shared library named adfactry.dll
+ * (see adfactry.targets). Return codes are ADNet.ADRESPONSE values.
+ *
+ * A script is a text file of KEY=VALUE lines in key order, KEY a decimal key id.
+ */
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+enum {
+	NO_ERROR = 0, FILE_NOT_FOUND = 2, WRITE_ERROR = 4, FAILED = 8, ALREADY = 9,
+	ADX_INVALID = 24, KEY_NOT_PRESENT = 25, NOT_CACHED = 38
+};
+
+typedef struct { int key; char *val; } element;
+
+typedef struct script {
+	char *path;
+	element *e;
+	int n;
+	struct script *next;	/* next cached script */
+} script;
+
+static script *cache;
+
+static char *slurp(const char *path, long *len)
+{
+	FILE *f = fopen(path, "rb");
+	char *buf = NULL;
+	long n = 0, got;
+
+	if (!f)
+		return NULL;
+	for (;;) {
+		buf = realloc(buf, n + 4097);
+		got = (long)fread(buf + n, 1, 4096, f);
+		n += got;
+		if (got < 4096)
+			break;
+	}
+	if (ferror(f)) {
+		free(buf);
+		buf = NULL;
+	} else {
+		buf[n] = 0;
+		if (len)
+			*len = n;
+	}
+	fclose(f);
+	return buf;
+}
+
+static int write_file(const char *path, const char *data, long len)
+{
+	FILE *f = fopen(path, "wb");
+	int ok;
+
+	if (!f)
+		return WRITE_ERROR;
+	ok = fwrite(data, 1, len, f) == (size_t)len;
+	ok = (fclose(f) == 0) && ok;
+	return ok ? NO_ERROR : WRITE_ERROR;
+}
+
+static int find(script *s, int key)
+{
+	int i;
+
+	for (i = 0; i < s->n; i++)
+		if (s->e[i].key == key)
+			return i;
+	return -1;
+}
+
+static const char *get(script *s, int key)
+{
+	int i = find(s, key);
+
+	return i < 0 ? NULL : s->e[i].val;
+}
+
+static void set(script *s, int key, const char *val)
+{
+	int i = find(s, key);
+	char *copy = strdup(val);
+
+	if (i >= 0) {
+		free(s->e[i].val);
+		s->e[i].val = copy;
+		return;
+	}
+	s->e = realloc(s->e, (s->n + 1) * sizeof(element));
+	for (i = s->n++; i > 0 && s->e[i - 1].key > key; i--)
+		s->e[i] = s->e[i - 1];
+	s->e[i].key = key;
+	s->e[i].val = copy;
+}
+
+static void drop(script *s, int i)
+{
+	free(s->e[i].val);
+	memmove(s->e + i, s->e + i + 1, (--s->n - i) * sizeof(element));
+}
+
+static void free_script(script *s)
+{
+	while (s->n)
+		drop(s, 0);
+	free(s->e);
+	free(s->path);
+	free(s);
+}
+
+static script *cached(const char *path, script ***link)
+{
+	script **p;
+
+	for (p = &cache; *p; p = &(*p)->next)
+		if (strcmp((*p)->path, path) == 0)
+			break;
+	if (link)
+		*link = p;
+	return *p;
+}
+
+/* Finds the cached copy of a script, or reads the file into a new one. */
+static int open_script(const char *path, script **out)
+{
+	char *text, *line, *eol, *end;
+	script *s;
+	long key;
+
+	if ((*out = cached(path, NULL)) != NULL)
+		return NO_ERROR;
+	if (!(text = slurp(path, NULL)))
+		return FILE_NOT_FOUND;
+	s = calloc(1, sizeof(script));
+	s->path = strdup(path);
+	for (line = text; *line; line = eol + 1) {
+		if ((eol = strchr(line, '\n')) != NULL)
+			*eol = 0;
+		key = strtol(line, &end, 10);
+		if (end == line || *end != '=') {
+			free(text);
+			free_script(s);
+			return ADX_INVALID;
+		}
+		set(s, (int)key, end + 1);
+		if (!eol)
+			break;
+	}
+	free(text);
+	*out = s;
+	return NO_ERROR;
+}
+
+static char *dump(script *s)
+{
+	size_t len = 1, at = 0;
+	char *text;
+	int i;
+
+	for (i = 0; i < s->n; i++)
+		len += strlen(s->e[i].val) + 14;
+	text = malloc(len);
+	text[0] = 0;
+	for (i = 0; i < s->n; i++)
+		at += sprintf(text + at, "%d=%s\n", s->e[i].key, s->e[i].val);
+	return text;
+}
+
+static int save(script *s)
+{
+	char *text = dump(s);
+	int rc = write_file(s->path, text, (long)strlen(text));
+
+	free(text);
+	return rc;
+}
+
+/* Writes a changed script back, unless it is cached, and frees a script that isn't. */
+static int close_script(script *s, int changed)
+{
+	int rc = NO_ERROR;
+
+	if (cached(s->path, NULL) == s)
+		return rc;
+	if (changed)
+		rc = save(s);
+	free_script(s);
+	return rc;
+}
+
+static void copy_out(char *buf, const char *text, int nSize)
+{
+	size_t n = strlen(text);
+
+	if (n > (size_t)nSize)
+		n = (size_t)nSize;
+	memcpy(buf, text, n);
+	buf[n] = 0;
+}
+
+/* 1 when key is in a DEF list such as "100,103,700-799", 0 when not, -1 when it doesn't parse. */
+static int in_def(const char *def, int key)
+{
+	const char *p = def;
+	char *end;
+	long lo, hi;
+	int found = 0;
+
+	for (;;) {
+		lo = hi = strtol(p, &end, 10);
+		if (end == p)
+			return -1;
+		if (*end == '-') {
+			p = end + 1;
+			hi = strtol(p, &end, 10);
+			if (end == p)
+				return -1;
+		}
+		if (lo <= key && key <= hi)
+			found = 1;
+		if (*end == 0)
+			return found;
+		if (*end != ',')
+			return -1;
+		p = end + 1;
+	}
+}
+
+int CreateADScript(const char *pszADScript)
+{
+	FILE *f = fopen(pszADScript, "rb");
+
+	if (f) {
+		fclose(f);
+		return ALREADY;
+	}
+	return write_file(pszADScript, "", 0);
+}
+
+int DeleteADScript(const char *pszADScript)
+{
+	script **link, *s = cached(pszADScript, &link);
+
+	if (s) {
+		*link = s->next;
+		free_script(s);
+	}
+	return remove(pszADScript) == 0 ? NO_ERROR : FILE_NOT_FOUND;
+}
+
+int GetADInt(const char *pszADScript, int iKeyID)
+{
+	script *s;
+	const char *val;
+	int ret = -1;
+
+	if (open_script(pszADScript, &s) != NO_ERROR)
+		return -1;
+	if ((val = get(s, iKeyID)) != NULL)
+		ret = atoi(val);
+	close_script(s, 0);
+	return ret;
+}
+
+int SetADString(const char *pszADScript, int iKeyID, const char *pszValue)
+{
+	script *s;
+	int rc = open_script(pszADScript, &s);
+
+	if (rc != NO_ERROR)
+		return rc;
+	set(s, iKeyID, pszValue);
+	return close_script(s, 1);
+}
+
+int SetADInt(const char *pszADScript, int iKeyID, int iValue)
+{
+	char text[16];
+
+	sprintf(text, "%d", iValue);
+	return SetADString(pszADScript, iKeyID, text);
+}
+
+int GetADString(const char *pszADScript, int iKeyID, int nSize, char *pszReturn)
+{
+	script *s;
+	const char *val;
+	int rc = open_script(pszADScript, &s);
+
+	pszReturn[0] = 0;
+	if (rc != NO_ERROR)
+		return rc;
+	val = get(s, iKeyID);
+	if (val)
+		copy_out(pszReturn, val, nSize);
+	close_script(s, 0);
+	return val ? NO_ERROR : KEY_NOT_PRESENT;
+}
+
+int GetADStatus(const char *pszADScript, int iKeyID)
+{
+	script *s;
+	int rc = open_script(pszADScript, &s);
+
+	if (rc != NO_ERROR)
+		return rc;
+	rc = find(s, iKeyID) < 0 ? KEY_NOT_PRESENT : NO_ERROR;
+	close_script(s, 0);
+	return rc;
+}
+
+int RemoveADKey(const char *pszADScript, int iKeyID)
+{
+	script *s;
+	int i, rc = open_script(pszADScript, &s);
+
+	if (rc != NO_ERROR)
+		return rc;
+	if ((i = find(s, iKeyID)) < 0) {
+		close_script(s, 0);
+		return KEY_NOT_PRESENT;
+	}
+	drop(s, i);
+	return close_script(s, 1);
+}
+
+int RemoveADKeyList(const char *pszADScript, const char *pszDEF)
+{
+	script *s;
+	int i, rc;
+
+	if (in_def(pszDEF, 0) < 0)
+		return FAILED;
+	if ((rc = open_script(pszADScript, &s)) != NO_ERROR)
+		return rc;
+	for (i = s->n - 1; i >= 0; i--)
+		if (in_def(pszDEF, s->e[i].key))
+			drop(s, i);
+	return close_script(s, 1);
+}
+
+int CopyElements(const char *pszADScriptSRC, const char *pszADScriptDST, const char *pszDEF)
+{
+	script *src, *dst;
+	int i, rc;
+
+	if (in_def(pszDEF, 0) < 0)
+		return FAILED;
+	if ((rc = open_script(pszADScriptSRC, &src)) != NO_ERROR)
+		return rc;
+	if ((rc = open_script(pszADScriptDST, &dst)) != NO_ERROR) {
+		close_script(src, 0);
+		return rc;
+	}
+	for (i = 0; i < src->n; i++)
+		if (in_def(pszDEF, src->e[i].key))
+			set(dst, src->e[i].key, src->e[i].val);
+	close_script(src, 0);
+	return close_script(dst, 1);
+}
+
+int MakeADDString(const char *pszADScript, int nSize, char *pszADDString)
+{
+	script *s;
+	char *text;
+	int rc = open_script(pszADScript, &s);
+
+	pszADDString[0] = 0;
+	if (rc != NO_ERROR)
+		return rc;
+	text = dump(s);
+	copy_out(pszADDString, text, nSize);
+	free(text);
+	return close_script(s, 0);
+}
+
+int MakeADDFile(const char *pszADScript, const char *pszADD)
+{
+	script *s;
+	char *text;
+	int rc = open_script(pszADScript, &s);
+
+	if (rc != NO_ERROR)
+		return rc;
+	text = dump(s);
+	rc = write_file(pszADD, text, (long)strlen(text));
+	free(text);
+	close_script(s, 0);
+	return rc;
+}
+
+int CacheADScript(const char *pszADScript)
+{
+	script *s;
+	int rc;
+
+	if (cached(pszADScript, NULL))
+		return ALREADY;
+	if ((rc = open_script(pszADScript, &s)) != NO_ERROR)
+		return rc;
+	s->next = cache;
+	cache = s;
+	return NO_ERROR;
+}
+
+int UnCacheADScript(const char *pszADScript)
+{
+	script **link, *s = cached(pszADScript, &link);
+	int rc;
+
+	if (!s)
+		return NOT_CACHED;
+	*link = s->next;
+	rc = save(s);
+	free_script(s);
+	return rc;
+}

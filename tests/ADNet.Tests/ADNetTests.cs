@@ -1,0 +1,191 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using Xunit;
+using static CADNet.ADNet.ADRESPONSE;
+
+namespace CADNet.Tests;
+
+public class ADNetTests : IDisposable
+{
+	private readonly ADNet ad = new();
+	private readonly string dir = Directory.CreateTempSubdirectory("adnet").FullName;
+
+	public void Dispose() => Directory.Delete(dir, true);
+
+	private string PathOf(string name) => Path.Combine(dir, name);
+
+	private static void Is(ADNet.ADRESPONSE expected, int code) =>
+		Assert.Equal(expected, (ADNet.ADRESPONSE)code);
+
+	private string NewScript(string name = "a.adx")
+	{
+		string script = PathOf(name);
+		Is(ADFACTRY_NO_ERROR, ad.CreateADScript(script));
+		return script;
+	}
+
+	private string Text(string script, int key, int size = 260)
+	{
+		string text = "";
+		Is(ADFACTRY_NO_ERROR, ad.GetADString(script, key, size, ref text));
+		return text;
+	}
+
+	private const int Pkg = (int)ADNet.ADKEYDEF.ADK_PKGTYPE;
+	private const int Zip = (int)ADNet.ADKEYDEF.ADK_ZIPFILENAME;
+	private const int Exe = (int)ADNet.ADKEYDEF.ADK_EXEFILENAME;
+	private const int Icon = (int)ADNet.ADKEYDEF.ADK_ICONFILENAME;
+	private const int Sign = (int)ADNet.ADKEYDEF.ADK_SIGN;
+	private const int User = (int)ADNet.ADKEYDEF.ADK_USERDEFFIRST;
+
+	[Fact]
+	public void InstancesAreNumberedAndCounted()
+	{
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		long before = ADNet.InstanceCount;
+		var first = new ADNet();
+		var second = new ADNet();
+		using var container = new Container();
+		var third = new ADNet(container);
+
+		Assert.Equal(first.InstanceID + 1, second.InstanceID);
+		Assert.Equal(second.InstanceID + 1, third.InstanceID);
+		Assert.Equal(before + 3, ADNet.InstanceCount);
+		Assert.Same(third, container.Components.Cast<IComponent>().Single());
+		GC.KeepAlive(first);
+		GC.KeepAlive(second);
+	}
+
+	[Fact]
+	public void ScriptIsCreatedAndDeleted()
+	{
+		string script = NewScript();
+		Assert.True(File.Exists(script));
+		Is(ADFACTRY_NO_ERROR, ad.DeleteADScript(script));
+		Assert.False(File.Exists(script));
+	}
+
+	[Fact]
+	public void IntsAndStringsAreSetAndReadBack()
+	{
+		string script = NewScript();
+		Is(ADFACTRY_NO_ERROR, ad.SetADInt(script, Pkg, 100));
+		Is(ADFACTRY_NO_ERROR, ad.SetADInt(script, Pkg, 101));
+		Is(ADFACTRY_NO_ERROR, ad.SetADString(script, User + 7, "a b=c"));
+
+		Assert.Equal(101, ad.GetADInt(script, Pkg));
+		Assert.Equal("101", Text(script, Pkg));
+		Assert.Equal("a b=c", Text(script, User + 7));
+		Assert.Equal("a b", Text(script, User + 7, 3));
+		Is(ADFACTRY_NO_ERROR, ad.GetADStatus(script, User + 7));
+		Is(ADFACTRY_KEY_NOT_PRESENT, ad.GetADStatus(script, Zip));
+	}
+
+	[Fact]
+	public void OneKeyAndADefListAreRemoved()
+	{
+		string script = NewScript();
+		foreach (int key in new[] { Pkg, Zip, Exe, Icon, Sign, Sign + 6, User })
+			ad.SetADInt(script, key, 1);
+
+		Is(ADFACTRY_NO_ERROR, ad.RemoveADKey(script, Pkg));
+		Is(ADFACTRY_NO_ERROR, ad.RemoveADKeyList(script, "100,103,700-799"));
+
+		string add = "";
+		ad.MakeADDString(script, 1000, ref add);
+		Assert.Equal($"{Exe}=1\n{User}=1\n", add);
+	}
+
+	[Fact]
+	public void CopyElementsReplacesTheListedKeys()
+	{
+		string source = NewScript("src.adx"), target = NewScript("dst.adx");
+		ad.SetADString(source, Zip, "new.zip");
+		ad.SetADString(source, Exe, "new.exe");
+		ad.SetADString(source, User, "not copied");
+		ad.SetADString(target, Zip, "old.zip");
+
+		Is(ADFACTRY_NO_ERROR, ad.CopyElements(source, target, "100-102,700"));
+
+		Assert.Equal("new.zip", Text(target, Zip));
+		Assert.Equal("new.exe", Text(target, Exe));
+		Is(ADFACTRY_KEY_NOT_PRESENT, ad.GetADStatus(target, User));
+	}
+
+	[Fact]
+	public void AddStringAndFileListTheElementsInKeyOrder()
+	{
+		string script = NewScript(), add = "", file = PathOf("a.add");
+		ad.SetADString(script, User, "user");
+		ad.SetADString(script, Zip, "z.zip");
+		ad.SetADInt(script, Pkg, 0);
+
+		Is(ADFACTRY_NO_ERROR, ad.MakeADDString(script, 1000, ref add));
+		Assert.Equal($"0=0\n100=z.zip\n{User}=user\n", add);
+		Is(ADFACTRY_NO_ERROR, ad.MakeADDString(script, 5, ref add));
+		Assert.Equal("0=0\n1", add);
+		Is(ADFACTRY_NO_ERROR, ad.MakeADDFile(script, file));
+		Assert.Equal($"0=0\n100=z.zip\n{User}=user\n", File.ReadAllText(file));
+	}
+
+	[Fact]
+	public void CachedScriptReachesItsFileAtUnCache()
+	{
+		string script = NewScript();
+		Is(ADFACTRY_NO_ERROR, ad.CacheADScript(script));
+		Is(ADFACTRY_NO_ERROR, ad.SetADString(script, Zip, "z.zip"));
+
+		Assert.Equal("z.zip", Text(script, Zip));
+		Assert.Equal("", File.ReadAllText(script));
+		Is(ADFACTRY_NO_ERROR, ad.UnCacheADScript(script));
+		Assert.Equal("100=z.zip\n", File.ReadAllText(script));
+	}
+
+	[Fact]
+	public void MissingScriptsAndKeysAreReported()
+	{
+		string script = NewScript(), missing = PathOf("missing.adx"), text = "";
+
+		Is(ADFACTRY_ALREADY, ad.CreateADScript(script));
+		Is(ADFACTRY_WRITE_ERROR, ad.CreateADScript(PathOf("no/dir.adx")));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.DeleteADScript(missing));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.SetADInt(missing, Pkg, 1));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.GetADString(missing, Pkg, 10, ref text));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.GetADStatus(missing, Pkg));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.RemoveADKeyList(missing, "1"));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.CopyElements(script, missing, "1"));
+		Assert.Equal(-1, ad.GetADInt(missing, Pkg));
+		Assert.Equal(-1, ad.GetADInt(script, Pkg));
+		Is(ADFACTRY_KEY_NOT_PRESENT, ad.GetADString(script, Pkg, 10, ref text));
+		Is(ADFACTRY_KEY_NOT_PRESENT, ad.RemoveADKey(script, Pkg));
+		Is(ADFACTRY_WRITE_ERROR, ad.MakeADDFile(script, PathOf("no/dir.add")));
+	}
+
+	[Fact]
+	public void InvalidScriptsAndDefListsAreRefused()
+	{
+		string script = NewScript(), bad = PathOf("bad.adx");
+		File.WriteAllText(bad, "100=a.zip\nnot an element\n");
+
+		Is(ADFACTRY_ADX_INVALID, ad.GetADStatus(bad, Zip));
+		Is(ADFACTRY_ADX_INVALID, ad.SetADInt(bad, Pkg, 1));
+		Assert.Equal(-1, ad.GetADInt(bad, Zip));
+		foreach (string def in new[] { "", "100,", "100-", "a", "100;200" })
+			Is(ADFACTRY_FAILED, ad.RemoveADKeyList(script, def));
+		Is(ADFACTRY_FAILED, ad.CopyElements(script, script, "x"));
+	}
+
+	[Fact]
+	public void CacheStatesAreReported()
+	{
+		string script = NewScript();
+		Is(ADFACTRY_NOT_CACHED, ad.UnCacheADScript(script));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.CacheADScript(PathOf("missing.adx")));
+		Is(ADFACTRY_NO_ERROR, ad.CacheADScript(script));
+		Is(ADFACTRY_ALREADY, ad.CacheADScript(script));
+		Is(ADFACTRY_NO_ERROR, ad.UnCacheADScript(script));
+	}
+}
