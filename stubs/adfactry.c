@@ -4,16 +4,26 @@
  * component runs on Linux. gcc builds it as a shared library named adfactry.dll
  * (see adfactry.targets). Return codes are ADNet.ADRESPONSE values.
  *
- * A script is a text file of KEY=VALUE lines in key order, KEY a decimal key id.
+ * A script is a text file of KEY=VALUE lines in key order, KEY a decimal key id. Zips are
+ * written through libzip; packages are not signed.
  */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
+#include <zip.h>
 
 enum {
 	NO_ERROR = 0, FILE_NOT_FOUND = 2, WRITE_ERROR = 4, FAILED = 8, ALREADY = 9,
-	ADX_INVALID = 24, KEY_NOT_PRESENT = 25, NOT_CACHED = 38
+	UNKNOWNTYPE_ERROR = 13, INVALIDPATH = 14, SIGNING_ERROR = 21, NO_ITEMS = 23,
+	ADX_INVALID = 24, KEY_NOT_PRESENT = 25, MISSING_FE = 26, TEMPZIP_ERROR = 30,
+	NOT_CACHED = 38, ICONFILE_ERROR = 39
 };
+
+/* ADNet.ADKEYDEF and ADNet.ADPKGTYPE values */
+enum { K_PKGTYPE = 0, K_ZIPFILENAME = 100, K_EXEFILENAME, K_CUSTOMFENAME, K_ICONFILENAME,
+	K_SIGN = 700 };
+enum { PKG_SELFEX32, PKG_SELFEX16, PKG_SV32, PKG_SV16, PKG_SELFEXCUST16 = 100, PKG_SELFEXCUST32 };
 
 typedef struct { int key; char *val; } element;
 
@@ -420,4 +430,149 @@ int UnCacheADScript(const char *pszADScript)
 	rc = save(s);
 	free_script(s);
 	return rc;
+}
+
+/* Zips the files named one a line in items (a copy that this function may change). */
+static int zip_items(char *items, int bKeepPaths, const char *pszZIPFile)
+{
+	char **names = NULL, *line, *next, *name;
+	int n = 0, i, err, rc = NO_ERROR;
+	zip_t *z = NULL;
+	zip_source_t *src;
+	zip_int64_t at;
+
+	for (line = items; line; line = next) {
+		if ((next = strchr(line, '\n')) != NULL)
+			*next++ = 0;
+		line[strcspn(line, "\r")] = 0;
+		if (*line) {
+			names = realloc(names, (n + 1) * sizeof(char *));
+			names[n++] = line;
+		}
+	}
+	if (n == 0)
+		rc = NO_ITEMS;
+	for (i = 0; i < n && rc == NO_ERROR; i++)
+		if (access(names[i], F_OK) != 0)
+			rc = FILE_NOT_FOUND;
+	if (rc == NO_ERROR && !(z = zip_open(pszZIPFile, ZIP_CREATE | ZIP_TRUNCATE, &err)))
+		rc = TEMPZIP_ERROR;
+	for (i = 0; i < n && rc == NO_ERROR; i++) {
+		name = strrchr(names[i], '/');
+		name = bKeepPaths ? names[i] + (names[i][0] == '/') : name ? name + 1 : names[i];
+		src = zip_source_file(z, names[i], 0, -1);
+		if (!src || (at = zip_file_add(z, name, src, ZIP_FL_OVERWRITE | ZIP_FL_ENC_UTF_8)) < 0) {
+			zip_source_free(src);
+			rc = TEMPZIP_ERROR;
+		} else {
+			zip_set_file_compression(z, (zip_uint64_t)at, ZIP_CM_DEFLATE, 0);
+		}
+	}
+	if (rc == NO_ERROR && zip_close(z) != 0)
+		rc = TEMPZIP_ERROR;
+	if (z && rc != NO_ERROR)
+		zip_discard(z);
+	free(names);
+	return rc;
+}
+
+int ZIPByString(const char *pszItems, int bKeepPaths, const char *pszZIPFile)
+{
+	char *items = strdup(pszItems);
+	int rc = zip_items(items, bKeepPaths, pszZIPFile);
+
+	free(items);
+	return rc;
+}
+
+int ZIPByFile(const char *pszFile, int bKeepPaths, const char *pszZIPFile)
+{
+	char *items = slurp(pszFile, NULL);
+	int rc;
+
+	if (!items)
+		return FILE_NOT_FOUND;
+	rc = zip_items(items, bKeepPaths, pszZIPFile);
+	free(items);
+	return rc;
+}
+
+/* Points *fault at a file's path, or at the number of a key, and answers rc. */
+static int bad_file(const char **fault, const char *path, int rc)
+{
+	*fault = path;
+	return rc;
+}
+
+static int bad_key(const char **fault, int key, int rc)
+{
+	static char text[16];
+
+	sprintf(text, "%d", key);
+	return bad_file(fault, text, rc);
+}
+
+/* Checks a package's script and, unless bVerifyOnly, writes the package. */
+static int build_package(script *s, int bVerifyOnly, const char **fault)
+{
+	const char *type = get(s, K_PKGTYPE), *zip = get(s, K_ZIPFILENAME);
+	const char *exe = get(s, K_EXEFILENAME), *fe = get(s, K_CUSTOMFENAME);
+	const char *icon = get(s, K_ICONFILENAME), *sign = get(s, K_SIGN);
+	int pkg = type ? atoi(type) : PKG_SELFEX32;
+	int custom = pkg == PKG_SELFEXCUST16 || pkg == PKG_SELFEXCUST32;
+	char *front = NULL, *body;
+	long flen = 0, blen;
+	int rc;
+
+	if (!custom && !(pkg >= PKG_SELFEX32 && pkg <= PKG_SV16))
+		return bad_key(fault, K_PKGTYPE, UNKNOWNTYPE_ERROR);
+	if (!zip)
+		return bad_key(fault, K_ZIPFILENAME, NO_ITEMS);
+	if (access(zip, F_OK) != 0)
+		return bad_file(fault, zip, FILE_NOT_FOUND);
+	if (!exe)
+		return bad_key(fault, K_EXEFILENAME, INVALIDPATH);
+	if (custom && !fe)
+		return bad_key(fault, K_CUSTOMFENAME, MISSING_FE);
+	if (custom && access(fe, F_OK) != 0)
+		return bad_file(fault, fe, MISSING_FE);
+	if (icon && access(icon, F_OK) != 0)
+		return bad_file(fault, icon, ICONFILE_ERROR);
+	if (sign && atoi(sign) != 0)
+		return bad_key(fault, K_SIGN, SIGNING_ERROR);
+	*fault = exe;
+	if (bVerifyOnly)
+		return NO_ERROR;
+	if (custom && !(front = slurp(fe, &flen)))
+		return bad_file(fault, fe, MISSING_FE);
+	if (!(body = slurp(zip, &blen))) {
+		free(front);
+		return bad_file(fault, zip, FILE_NOT_FOUND);
+	}
+	front = realloc(front, flen + blen);
+	memcpy(front + flen, body, blen);
+	rc = write_file(exe, front, flen + blen);
+	free(front);
+	free(body);
+	return rc;
+}
+
+int CreateADPackageEx(const char *pszADScript, int bVerifyOnly, int iResv1, int iResv2, int nSize, char *pszReturn)
+{
+	script *s;
+	const char *fault = pszADScript;
+	int rc = open_script(pszADScript, &s);
+
+	if (rc == NO_ERROR)
+		rc = build_package(s, bVerifyOnly, &fault);
+	if (pszReturn)
+		copy_out(pszReturn, fault, nSize);
+	if (s)
+		close_script(s, 0);
+	return rc;
+}
+
+int CreateADPackage(const char *pszADScript, int bVerifyOnly)
+{
+	return CreateADPackageEx(pszADScript, bVerifyOnly, 0, 0, 0, NULL);
 }

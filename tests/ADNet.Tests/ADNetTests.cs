@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Xunit;
 using static CADNet.ADNet.ADRESPONSE;
@@ -33,9 +35,41 @@ public class ADNetTests : IDisposable
 		return text;
 	}
 
+	private string NewFile(string name, string text)
+	{
+		string path = PathOf(name);
+		Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+		File.WriteAllText(path, text);
+		return path;
+	}
+
+	private static Dictionary<string, string> Entries(string zip)
+	{
+		using var archive = ZipFile.OpenRead(zip);
+		return archive.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
+	}
+
+	private (ADNet.ADRESPONSE, string) Build(string script, bool verifyOnly = false)
+	{
+		string text = "";
+		int code = ad.CreateADPackageEx(script, verifyOnly, 0, 0, 260, ref text);
+		return ((ADNet.ADRESPONSE)code, text);
+	}
+
+	/// <summary>A script that builds a package of a zip holding one file.</summary>
+	private string PackageScript(string exe)
+	{
+		string script = NewScript(), zip = PathOf("p.zip");
+		Is(ADFACTRY_NO_ERROR, ad.ZIPByString(NewFile("in.txt", "in"), false, zip));
+		ad.SetADString(script, Zip, zip);
+		ad.SetADString(script, Exe, exe);
+		return script;
+	}
+
 	private const int Pkg = (int)ADNet.ADKEYDEF.ADK_PKGTYPE;
 	private const int Zip = (int)ADNet.ADKEYDEF.ADK_ZIPFILENAME;
 	private const int Exe = (int)ADNet.ADKEYDEF.ADK_EXEFILENAME;
+	private const int FrontEnd = (int)ADNet.ADKEYDEF.ADK_CUSTOMFENAME;
 	private const int Icon = (int)ADNet.ADKEYDEF.ADK_ICONFILENAME;
 	private const int Sign = (int)ADNet.ADKEYDEF.ADK_SIGN;
 	private const int User = (int)ADNet.ADKEYDEF.ADK_USERDEFFIRST;
@@ -187,5 +221,106 @@ public class ADNetTests : IDisposable
 		Is(ADFACTRY_NO_ERROR, ad.CacheADScript(script));
 		Is(ADFACTRY_ALREADY, ad.CacheADScript(script));
 		Is(ADFACTRY_NO_ERROR, ad.UnCacheADScript(script));
+	}
+
+	[Fact]
+	public void ZipByStringNamesEntriesByTheFilesOwnNames()
+	{
+		string a = NewFile("one/a.txt", "alpha"), b = NewFile("two/b.txt", "beta"), zip = PathOf("s.zip");
+
+		Is(ADFACTRY_NO_ERROR, ad.ZIPByString($"{a}\r\n\n{b}\n", false, zip));
+
+		Assert.Equal(new Dictionary<string, string> { ["a.txt"] = "alpha", ["b.txt"] = "beta" }, Entries(zip));
+	}
+
+	[Fact]
+	public void ZipByFileKeepsPathsLessTheLeadingSlash()
+	{
+		string a = NewFile("one/a.txt", "alpha"), b = NewFile("two/b.txt", "beta"), zip = PathOf("f.zip");
+		File.WriteAllText(zip, "an older file");
+
+		Is(ADFACTRY_NO_ERROR, ad.ZIPByFile(NewFile("list.txt", $"{a}\n{b}"), true, zip));
+
+		Assert.Equal(new Dictionary<string, string> { [a.TrimStart('/')] = "alpha", [b.TrimStart('/')] = "beta" }, Entries(zip));
+	}
+
+	[Fact]
+	public void PackageIsBuiltAroundItsZip()
+	{
+		string exe = PathOf("p.exe"), script = PackageScript(exe);
+
+		Assert.Equal((ADFACTRY_NO_ERROR, exe), Build(script));
+
+		Assert.Equal("in", Entries(exe)["in.txt"]);
+	}
+
+	[Fact]
+	public void CustomPackageStartsWithItsFrontEnd()
+	{
+		string exe = PathOf("p.exe"), script = PackageScript(exe);
+		ad.SetADInt(script, Pkg, (int)ADNet.ADPKGTYPE.ADPKGTYPE_SELFEXCUST32);
+		ad.SetADString(script, FrontEnd, NewFile("fe.bin", "FRONT"));
+
+		Is(ADFACTRY_NO_ERROR, ad.CreateADPackage(script, false));
+
+		Assert.Equal("FRONT"u8.ToArray().Concat(File.ReadAllBytes(PathOf("p.zip"))), File.ReadAllBytes(exe));
+	}
+
+	[Fact]
+	public void VerifyOnlyWritesNothing()
+	{
+		string exe = PathOf("p.exe"), script = PackageScript(exe);
+
+		Assert.Equal((ADFACTRY_NO_ERROR, exe), Build(script, true));
+
+		Assert.False(File.Exists(exe));
+	}
+
+	[Fact]
+	public void ZipFaultsAreReported()
+	{
+		string a = NewFile("a.txt", "a"), zip = PathOf("z.zip"), missing = PathOf("missing.txt");
+
+		Is(ADFACTRY_NO_ITEMS, ad.ZIPByString("\r\n\n", false, zip));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.ZIPByString($"{a}\n{missing}", false, zip));
+		Assert.False(File.Exists(zip));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.ZIPByFile(missing, false, zip));
+		Is(ADFACTRY_TEMPZIP_ERROR, ad.ZIPByString(a, false, PathOf("no/dir.zip")));
+	}
+
+	[Fact]
+	public void PackageFaultsAreReportedInOrder()
+	{
+		string missing = PathOf("missing"), script = PathOf("a.adx"), zip = PathOf("p.zip");
+		Assert.Equal((ADFACTRY_FILE_NOT_FOUND, script), Build(script));
+		File.WriteAllText(script, "0=x\n100\n");
+		Assert.Equal((ADFACTRY_ADX_INVALID, script), Build(script));
+		File.Delete(script);
+
+		script = PackageScript(PathOf("p.exe"));
+		ad.RemoveADKeyList(script, "100-101");
+		foreach (int type in new[] { -1, 4, 102 })
+		{
+			ad.SetADInt(script, Pkg, type);
+			Assert.Equal((ADFACTRY_UNKNOWNTYPE_ERROR, "0"), Build(script));
+		}
+		ad.SetADInt(script, Pkg, (int)ADNet.ADPKGTYPE.ADPKGTYPE_SELFEXCUST16);
+		Assert.Equal((ADFACTRY_NO_ITEMS, "100"), Build(script));
+		ad.SetADString(script, Zip, missing);
+		Assert.Equal((ADFACTRY_FILE_NOT_FOUND, missing), Build(script));
+		ad.SetADString(script, Zip, zip);
+		Assert.Equal((ADFACTRY_INVALIDPATH, "101"), Build(script));
+		ad.SetADString(script, Exe, PathOf("no/dir.exe"));
+		Assert.Equal((ADFACTRY_MISSING_FE, "102"), Build(script));
+		ad.SetADString(script, FrontEnd, missing);
+		Assert.Equal((ADFACTRY_MISSING_FE, missing), Build(script));
+		ad.SetADString(script, FrontEnd, zip);
+		ad.SetADString(script, Icon, missing);
+		Assert.Equal((ADFACTRY_ICONFILE_ERROR, missing), Build(script));
+		ad.SetADString(script, Icon, zip);
+		ad.SetADInt(script, Sign, 1);
+		Assert.Equal((ADFACTRY_SIGNING_ERROR, "700"), Build(script));
+		ad.SetADInt(script, Sign, 0);
+		Assert.Equal((ADFACTRY_WRITE_ERROR, PathOf("no/dir.exe")), Build(script));
 	}
 }
