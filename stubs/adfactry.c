@@ -5,7 +5,8 @@
  * (see adfactry.targets). Return codes are ADNet.ADRESPONSE values.
  *
  * A script is a text file of KEY=VALUE lines in key order, KEY a decimal key id. Zips are
- * written through libzip; packages are not signed.
+ * written through libzip; packages are not signed. Version info is read from a PE file's
+ * RT_VERSION resource.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -14,10 +15,11 @@
 #include <zip.h>
 
 enum {
-	NO_ERROR = 0, FILE_NOT_FOUND = 2, WRITE_ERROR = 4, FAILED = 8, ALREADY = 9,
+	NO_ERROR = 0, FILE_NOT_FOUND = 2, READ_ERROR = 3, WRITE_ERROR = 4, NOT_PE_FILE = 5,
+	NOT_MZ_FILE = 6, NO_SECTION = 7, FAILED = 8, ALREADY = 9,
 	UNKNOWNTYPE_ERROR = 13, INVALIDPATH = 14, SIGNING_ERROR = 21, NO_ITEMS = 23,
 	ADX_INVALID = 24, KEY_NOT_PRESENT = 25, MISSING_FE = 26, TEMPZIP_ERROR = 30,
-	NOT_CACHED = 38, ICONFILE_ERROR = 39
+	NO_VERSIONINFO = 34, NOT_CACHED = 38, ICONFILE_ERROR = 39
 };
 
 /* ADNet.ADKEYDEF and ADNet.ADPKGTYPE values */
@@ -575,4 +577,88 @@ int CreateADPackageEx(const char *pszADScript, int bVerifyOnly, int iResv1, int 
 int CreateADPackage(const char *pszADScript, int bVerifyOnly)
 {
 	return CreateADPackageEx(pszADScript, bVerifyOnly, 0, 0, 0, NULL);
+}
+
+/* A little-endian field of a file image; 0 when it lies past the end. */
+static unsigned long field(const unsigned char *p, long len, long at, int size)
+{
+	unsigned long v = 0;
+
+	if (at < 0 || at + size > len)
+		return 0;
+	while (size--)
+		v = v << 8 | p[at + size];
+	return v;
+}
+
+/* The file offset of an RVA, through the section table; -1 when no section holds it. */
+static long rva_offset(const unsigned char *p, long len, long sections, int count, unsigned long rva)
+{
+	unsigned long va, size;
+	long h;
+
+	for (h = sections; h < sections + count * 40L; h += 40) {
+		va = field(p, len, h + 12, 4);
+		size = field(p, len, h + 8, 4);
+		if (size < field(p, len, h + 16, 4))
+			size = field(p, len, h + 16, 4);
+		if (rva >= va && rva < va + size)
+			return (long)(rva - va + field(p, len, h + 20, 4));
+	}
+	return -1;
+}
+
+/* OffsetToData of the resource directory entry with that id (the first entry when id < 0), or 0. */
+static unsigned long res_entry(const unsigned char *p, long len, long dir, long id)
+{
+	long n = field(p, len, dir + 12, 2) + field(p, len, dir + 14, 2), e;
+
+	for (e = dir + 16; e < dir + 16 + n * 8; e += 8)
+		if (id < 0 || field(p, len, e, 4) == (unsigned long)id)
+			return field(p, len, e + 4, 4);
+	return 0;
+}
+
+static int version_of(const unsigned char *p, long len, char *version)
+{
+	long pe = (long)field(p, len, 0x3C, 4), opt = pe + 24, dirs, sections, root, at;
+	int count = (int)field(p, len, pe + 6, 2), plus = field(p, len, opt, 2) == 0x20B, level;
+	unsigned long entry, ms, ls;
+
+	if (len < 2 || p[0] != 'M' || p[1] != 'Z')
+		return NOT_MZ_FILE;
+	if (field(p, len, pe, 4) != 0x4550)	/* "PE\0\0" */
+		return NOT_PE_FILE;
+	sections = opt + (long)field(p, len, pe + 20, 2);
+	dirs = opt + (plus ? 112 : 96);
+	if (field(p, len, dirs - 4, 4) <= 2 || !field(p, len, dirs + 16, 4) ||
+	    (root = rva_offset(p, len, sections, count, field(p, len, dirs + 16, 4))) < 0)
+		return NO_SECTION;
+	entry = res_entry(p, len, root, 16);	/* RT_VERSION, then its first name and language */
+	for (level = 0; level < 2 && (entry & 0x80000000); level++)
+		entry = res_entry(p, len, root + (long)(entry & 0x7FFFFFFF), -1);
+	if (level < 2 || !entry || (entry & 0x80000000))
+		return NO_VERSIONINFO;
+	at = rva_offset(p, len, sections, count, field(p, len, root + (long)entry, 4));
+	/* VS_FIXEDFILEINFO follows the 6-byte header and the key "VS_VERSION_INFO", padded to 40. */
+	if (at < 0 || field(p, len, at + 40, 4) != 0xFEEF04BD)
+		return NO_VERSIONINFO;
+	ms = field(p, len, at + 48, 4);
+	ls = field(p, len, at + 52, 4);
+	sprintf(version, "%lu.%lu.%lu.%lu", ms >> 16, ms & 0xFFFF, ls >> 16, ls & 0xFFFF);
+	return NO_ERROR;
+}
+
+int GetADVersionInfo(const char *pszFileName, char *pszVersion)
+{
+	long len;
+	unsigned char *p = (unsigned char *)slurp(pszFileName, &len);
+	int rc;
+
+	pszVersion[0] = 0;
+	if (!p)
+		return access(pszFileName, F_OK) == 0 ? READ_ERROR : FILE_NOT_FOUND;
+	rc = version_of(p, len, pszVersion);
+	free(p);
+	return rc;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -322,5 +323,27 @@ public class ADNetTests : IDisposable
 		Assert.Equal((ADFACTRY_SIGNING_ERROR, "700"), Build(script));
 		ad.SetADInt(script, Sign, 0);
 		Assert.Equal((ADFACTRY_WRITE_ERROR, PathOf("no/dir.exe")), Build(script));
+	}
+
+	[Fact]
+	public void VersionInfoIsTheFileVersion()
+	{
+		string dll = typeof(object).Assembly.Location, version = "";
+		var info = FileVersionInfo.GetVersionInfo(dll);
+
+		Is(ADFACTRY_NO_ERROR, ad.GetADVersionInfo(dll, ref version));
+
+		Assert.Equal($"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}", version);
+	}
+
+	[Fact]
+	public void VersionInfoFaultsAreReported()
+	{
+		string version = "", mz = PathOf("mz.exe");
+		File.WriteAllBytes(mz, "MZ"u8.ToArray().Concat(new byte[256]).ToArray());
+
+		Is(ADFACTRY_NOT_MZ_FILE, ad.GetADVersionInfo(NewFile("a.txt", "text"), ref version));
+		Is(ADFACTRY_NOT_PE_FILE, ad.GetADVersionInfo(mz, ref version));
+		Is(ADFACTRY_FILE_NOT_FOUND, ad.GetADVersionInfo(PathOf("missing.exe"), ref version));
 	}
 }
