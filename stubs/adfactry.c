@@ -184,10 +184,11 @@ static char *dump(script *s)
 	return text;
 }
 
-static int save(script *s)
+/* Writes the script's text to path: its own file, or an ADD file. */
+static int save(script *s, const char *path)
 {
 	char *text = dump(s);
-	int rc = write_file(s->path, text, (long)strlen(text));
+	int rc = write_file(path, text, (long)strlen(text));
 
 	free(text);
 	return rc;
@@ -201,7 +202,7 @@ static int close_script(script *s, int changed)
 	if (cached(s->path, NULL) == s)
 		return rc;
 	if (changed)
-		rc = save(s);
+		rc = save(s, s->path);
 	free_script(s);
 	return rc;
 }
@@ -395,14 +396,11 @@ int MakeADDString(const char *pszADScript, int nSize, char *pszADDString)
 int MakeADDFile(const char *pszADScript, const char *pszADD)
 {
 	script *s;
-	char *text;
 	int rc = open_script(pszADScript, &s);
 
 	if (rc != NO_ERROR)
 		return rc;
-	text = dump(s);
-	rc = write_file(pszADD, text, (long)strlen(text));
-	free(text);
+	rc = save(s, pszADD);
 	close_script(s, 0);
 	return rc;
 }
@@ -429,7 +427,7 @@ int UnCacheADScript(const char *pszADScript)
 	if (!s)
 		return NOT_CACHED;
 	*link = s->next;
-	rc = save(s);
+	rc = save(s, s->path);
 	free_script(s);
 	return rc;
 }
