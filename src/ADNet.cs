@@ -13,6 +13,7 @@ namespace CADNet
 		public readonly int InstanceID;
 		private static long ClassInstanceCount = 0;
 		private System.ComponentModel.Container components = null;
+		private bool disposed = false;
 
 		public ADNet(System.ComponentModel.IContainer container) : this()
 		{
@@ -32,7 +33,8 @@ namespace CADNet
 		}
 
 		/// <summary>
-		/// Runs on the finalizer thread for every instance, whichever constructor made it.
+		/// Runs on the finalizer thread for every instance that was not disposed, whichever
+		/// constructor made it.
 		/// </summary>
 		~ADNet()
 		{
@@ -46,6 +48,22 @@ namespace CADNet
 					ClassInstanceCount = 0;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Dispose suppresses the finalizer, so a disposed instance leaves the count here, once.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			lock(typeof(ADNet))
+			{
+				if(disposing && !disposed)
+				{
+					disposed = true;
+					ClassInstanceCount -= 1;
+				}
+			}
+			base.Dispose(disposing);
 		}
 
 		/// <summary>

@@ -84,13 +84,19 @@ public class ADNetTests : IDisposable
 		long before = ADNet.InstanceCount;
 		var first = new ADNet();
 		var second = new ADNet();
-		using var container = new Container();
+		var container = new Container();
 		var third = new ADNet(container);
 
 		Assert.Equal(first.InstanceID + 1, second.InstanceID);
 		Assert.Equal(second.InstanceID + 1, third.InstanceID);
 		Assert.Equal(before + 3, ADNet.InstanceCount);
 		Assert.Same(third, container.Components.Cast<IComponent>().Single());
+
+		// Dispose suppresses the finalizer, so it takes the instance off the count, once.
+		container.Dispose();
+		first.Dispose();
+		first.Dispose();
+		Assert.Equal(before + 1, ADNet.InstanceCount);
 		GC.EndNoGCRegion();
 	}
 
