@@ -283,7 +283,7 @@ namespace CADNet
 			ADUI_AUTO_RELATIVEPATH,
 			ADUI_AUTO_ABSOLUTEPATH,
 			ADUI_AUTO_PFE,
-			ADUI_UNKNOWN = (int)-1,
+			ADUI_UNKNOWN = -1,
 		};
 
 		/// <summary>
@@ -297,14 +297,14 @@ namespace CADNet
 			ADPKGTYPE_SV16,
 			ADPKGTYPE_SELFEXCUST16 = 100,
 			ADPKGTYPE_SELFEXCUST32,
-			ADPKGTYPE_UNKNOWN = (int)-1
+			ADPKGTYPE_UNKNOWN = -1
 		};
 
 		public enum ADOVWRT
 		{
 			ADOVWRT_ALWAYS,
 			ADOVWRT_PROMPT,
-			ADOVWRT_UNKNOWN = (int)-1,
+			ADOVWRT_UNKNOWN = -1,
 		};
 
 		public enum ADPWTYPE
@@ -312,7 +312,7 @@ namespace CADNet
 			ADPWTYPE_SINGLE,
 			ADPWTYPE_MULTIPLE,
 			ADPWTYPE_DEFAULT,
-			ADPWTYPE_UNKNOWN = (int)-1,
+			ADPWTYPE_UNKNOWN = -1,
 		};
 
 		public enum ADACT
@@ -357,7 +357,7 @@ namespace CADNet
 		{
 			ADTSS_NONE,
 			ADTSS_VERISIGN,
-			ADTSS_UNKNOWN = (int)-1
+			ADTSS_UNKNOWN = -1
 		}; 
 
 		/// <summary>
@@ -514,7 +514,7 @@ namespace CADNet
 			ME_BROWSER1,
 			ME_GRPPROMPT,
 			ME_RESTART,
-			ME_UNKNOWN = (int)-1,
+			ME_UNKNOWN = -1,
 		};
 
 		/// <summary>
