@@ -518,7 +518,7 @@ namespace CADNet
 		};
 
 		/// <summary>
-		/// Explicit values end at ADRC_RESTART (15). Codes from ADRC_USER00 (100) upward are left
+		/// Implicit values run from 0 to ADRC_RESTART (15). Codes from ADRC_USER00 (100) upward are left
 		/// for user values.
 		/// </summary>
 		public enum ADRC
